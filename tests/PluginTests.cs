@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Text;
+using System.Diagnostics;
 using System.Linq;
 using System.Xml;
 using System.Threading;
@@ -154,5 +156,33 @@ public class PluginTests : LogTests
 		node.Send(new DataPackage(1, 2, 3, 4, new byte[] { 6 }));
 		Assert.True(WaitFor(() => this.log.ToString().Split(new string[] { "ttyABSENT Serial Port not ready" }, StringSplitOptions.None).Length == 3));
 		Assert.DoesNotContain("ttyABSENT package", this.log.ToString());
+	}
+
+	[Fact]
+	public void PackageGoesOverTheLineToTheDevice()
+	{
+		string path = Path.Combine(Path.GetTempPath(), "tty" + Guid.NewGuid().ToString("N").Substring(0, 8));
+		ProcessStartInfo start = new ProcessStartInfo("python3", "../../../../stubs/serial-device " + path);
+		start.UseShellExecute = false;
+		start.RedirectStandardOutput = true;
+		start.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+		Process device = Process.Start(start);
+		StringBuilder output = new StringBuilder();
+		device.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) { lock (output) { output.AppendLine(e.Data); } };
+		device.BeginOutputReadLine();
+		try
+		{
+			Assert.True(WaitFor(() => File.Exists(path)));
+			SetPort("Line", path);
+			Plugin plugin = new Plugin();
+			plugin.AddNode(Load(plugin, "<node><serial>" + path + "</serial></node>"));
+			plugin.GetNodes()[0].Send(new DataPackage(0x12, 0x34, 0x56, 0x78, new byte[] { 0x9A, 0xBC }));
+			Assert.True(WaitFor(() => output.ToString().Contains("address 12 command 34 MSB 56 LSB 78 data 9A BC")), output + this.log.ToString());
+		}
+		finally
+		{
+			device.Kill();
+			File.Delete(path);
+		}
 	}
 }
