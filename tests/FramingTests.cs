@@ -24,8 +24,9 @@ public class FramingTests : LogTests
 		fdcp.Feed(new byte[] { 0xFF, 0x06, 0x05 });
 		Assert.Empty(got);
 		fdcp.Feed(new byte[] { 0x01, 0x07, 0x03, 0x06, 0x09, 0x00, 0x09 });
-		fdcp.Feed(new byte[] { 0x06, 0x04, 0x00, 0xFF, 0x06, 0x04, 0x00, 0x04, 0x06, 0x08, 0x02, 0x01, 0xA0, 0xAB });
-		Assert.Equal(new string[] { "5:07", "9:", "4:", "8:01 A0" }, got);
+		// A wrong check byte (0x00): the search goes on at the second 0x06, which starts a good frame.
+		fdcp.Feed(new byte[] { 0x06, 0x06, 0x01, 0x02, 0x00, 0x07, 0x04, 0x06, 0x08, 0x02, 0x01, 0xA0, 0xAB });
+		Assert.Equal(new string[] { "5:07", "9:", "1:00 07", "8:01 A0" }, got);
 	}
 
 	// Answers as SerialComNode's acknowledge handler does, for packages to address 1 only;
@@ -80,6 +81,7 @@ public class FramingTests : LogTests
 		}
 		Assert.True(WaitFor(() => this.log.ToString().Contains("transmit " + packages[2].SendId)));
 		Assert.InRange(time.ElapsedMilliseconds, 1000, 1600);
+		Assert.True(packages[0].SendId < packages[1].SendId && packages[1].SendId < packages[2].SendId);
 		Assert.True(acknowledged);
 		Assert.Equal(new byte[] { 0x2A }, packages[0].ReceivedBytes);
 		string[] lines = this.log.ToString().Split('\n').Where(line => line.Contains("ttyWAIT") || line.Contains("transmit")).Select(line => line.Substring(13).Trim()).ToArray();
