@@ -18,14 +18,12 @@ namespace Calderix.Communication
 		protected Stopwatch time = new Stopwatch();
 		protected bool idle;
 		protected object lockObject = new object();
-		private IComProvider provider;
 		private Queue<DataPackage> queue = new Queue<DataPackage>();
 		#endregion
 
 		#region public ComNode(IComProvider provider, ComNodeInfo info)
 		public ComNode(IComProvider provider, ComNodeInfo info)
 		{
-			this.provider = provider;
 			this.comNodeInfo = info;
 		}
 		#endregion
