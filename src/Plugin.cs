@@ -261,6 +261,8 @@ namespace Calderix.Communication
 				{
 					this.nodes.Remove(uc);
 				}
+				((SerialComNodeInfo)uc.Info).StatusChanged -= new EventHandler(serialComNodeInfo_StatusChanged);
+				uc.Dispose();
 			}
 		}
 		#endregion
@@ -268,6 +270,14 @@ namespace Calderix.Communication
 		#region public void Shutdown()
 		public void Shutdown()
 		{
+			lock (this.nodes)
+			{
+				foreach (SerialComNode node in this.nodes)
+				{
+					((SerialComNodeInfo)node.Info).StatusChanged -= new EventHandler(serialComNodeInfo_StatusChanged);
+					node.Dispose();
+				}
+			}
 		}
 		#endregion
 		#endregion
@@ -275,7 +285,7 @@ namespace Calderix.Communication
 	#endregion
 
 	#region internal class SerialComNode : ComNode
-	internal class SerialComNode : ComNode
+	internal class SerialComNode : ComNode, IDisposable
 	{
 		SerialComNodeInfo info;
         System.Threading.Timer reconnectTimer;
@@ -467,6 +477,18 @@ namespace Calderix.Communication
 		public override void Open()
 		{
 			((SerialComNodeInfo)this.comNodeInfo).GlobalEnabled = true;
+		}
+		#endregion
+
+		#region public void Dispose()
+		/// <summary>
+		/// Stops the reconnect timer, closes the port and lets go of the info's StatusChanged.
+		/// </summary>
+		public void Dispose()
+		{
+			this.info.StatusChanged -= new EventHandler(info_StatusChanged);
+			this.reconnectTimer.Dispose();
+			this.serialPort.Dispose();
 		}
 		#endregion
 	}

@@ -176,8 +176,13 @@ public class PluginTests : LogTests
 			SetPort("Line", path);
 			Plugin plugin = new Plugin();
 			plugin.AddNode(Load(plugin, "<node><serial>" + path + "</serial></node>"));
-			plugin.GetNodes()[0].Send(new DataPackage(0x12, 0x34, 0x56, 0x78, new byte[] { 0x9A, 0xBC }));
+			ComNode node = plugin.GetNodes()[0];
+			node.Send(new DataPackage(0x12, 0x34, 0x56, 0x78, new byte[] { 0x9A, 0xBC }));
 			Assert.True(WaitFor(() => output.ToString().Contains("address 12 command 34 MSB 56 LSB 78 data 9A BC")), output + this.log.ToString());
+			// A removed node has let go of its port.
+			plugin.RemoveNode(node.Info);
+			node.Send(new DataPackage(0x12, 0x34, 0x56, 0x78, new byte[] { 0x9A, 0xBC }));
+			Assert.True(WaitFor(() => this.log.ToString().Contains(path + " Serial Port not ready")), output + this.log.ToString());
 		}
 		finally
 		{
