@@ -43,6 +43,7 @@ namespace Calderix.Communication
 							this.comPortList.Add(p);
 						}
 					}
+					rk2.Close();
 				}
 			}
 			catch
