@@ -74,6 +74,7 @@ namespace Calderix.Communication
 			{
 				retVal.Add(new SerialComNodeInfo(newSerialNodeForm.SerialPort, newSerialNodeForm.Description));
 			}
+			newSerialNodeForm.Dispose();
 			return retVal;
 		}
 		#endregion
