@@ -218,7 +218,10 @@ namespace Calderix.Communication
 		#region public List<ComNode> GetNodes()
 		public List<ComNode> GetNodes()
 		{
-			return new List<ComNode>(this.nodes);
+			lock (this.nodes)
+			{
+				return new List<ComNode>(this.nodes);
+			}
 		}
 		#endregion
 
