@@ -100,10 +100,10 @@ namespace Calderix.Communication
 				{
 					// Duplicates are matched by exact, case-sensitive port name. IsAvailable
 					// ignores case.
-					foreach(SerialComNode uc in this.nodes)
+					foreach(SerialComNode node in this.nodes)
 					{
-                        var uci = uc.Info as SerialComNodeInfo;
-						if (uci != null && uci.SerialPortName == serialComNodeInfo.SerialPortName)
+                        var nodeInfo = node.Info as SerialComNodeInfo;
+						if (nodeInfo != null && nodeInfo.SerialPortName == serialComNodeInfo.SerialPortName)
 						{
 							nodeAlreadyExists = true;
 						}
@@ -240,7 +240,7 @@ namespace Calderix.Communication
 		#region public void RemoveNode(ComNodeInfo comNodeInfo)
 		public void RemoveNode(ComNodeInfo comNodeInfo)
 		{
-			SerialComNode uc = null;
+			SerialComNode serialComNode = null;
 			lock (this.nodes)
 			{
 				foreach (SerialComNode node in this.nodes)
@@ -249,24 +249,24 @@ namespace Calderix.Communication
 					// own info instance.
 					if (node.Info == comNodeInfo)
 					{
-						uc = node;
+						serialComNode = node;
 					}
 				}
 			}
-			if (uc != null)
+			if (serialComNode != null)
 			{
 				// ClearNode is raised before removal, so subscribers still find the node in
 				// GetNodes.
 				if (this.ClearNode != null)
 				{
-					this.ClearNode(this, new NodeChangedEventArgs(uc));
+					this.ClearNode(this, new NodeChangedEventArgs(serialComNode));
 				}
 				lock(this.nodes)
 				{
-					this.nodes.Remove(uc);
+					this.nodes.Remove(serialComNode);
 				}
-				((SerialComNodeInfo)uc.Info).StatusChanged -= new EventHandler(serialComNodeInfo_StatusChanged);
-				uc.Dispose();
+				((SerialComNodeInfo)serialComNode.Info).StatusChanged -= new EventHandler(serialComNodeInfo_StatusChanged);
+				serialComNode.Dispose();
 			}
 		}
 		#endregion
@@ -399,13 +399,13 @@ namespace Calderix.Communication
 		{
 			// Local copy, so a change to currentPackage on another thread between the check and
 			// its use has no effect.
-			DataPackage tmp = this.currentPackage;
-			if (tmp == null)
+			DataPackage package = this.currentPackage;
+			if (package == null)
 			{
 				return;
 			}
 			// Acknowledges from another device address are ignored, and the wait goes on.
-			if (tmp.DeviceAddr != e.RemoteAddr)
+			if (package.DeviceAddr != e.RemoteAddr)
 			{
 				return;
 			}
@@ -421,10 +421,10 @@ namespace Calderix.Communication
 					e.ReceivedBytes.Length,
 					e.RemoteAddr,
 					SystemLog.GetHexString(e.ReceivedBytes), ms,
-					tmp.SendId
+					package.SendId
 				)
 			);
-			this.acknowledge(tmp, e.ReceivedBytes, ms);
+			this.acknowledge(package, e.ReceivedBytes, ms);
 			lock(this.lockObject)
 			{
 				// Pulse must be called while holding lockObject. It wakes a thread waiting on that
