@@ -288,7 +288,7 @@ namespace Calderix.Communication
 	}
 	#endregion
 
-	#region internal class SerialComNode : ComNode
+	#region internal class SerialComNode : ComNode, IDisposable
 	internal class SerialComNode : ComNode, IDisposable
 	{
 		SerialComNodeInfo info;
@@ -473,14 +473,14 @@ namespace Calderix.Communication
 		/// </summary>
 		public override void Close()
 		{
-			((SerialComNodeInfo)this.comNodeInfo).GlobalEnabled = false;
+			this.info.GlobalEnabled = false;
 		}
 		#endregion
 
 		#region public override void Open()
 		public override void Open()
 		{
-			((SerialComNodeInfo)this.comNodeInfo).GlobalEnabled = true;
+			this.info.GlobalEnabled = true;
 		}
 		#endregion
 
