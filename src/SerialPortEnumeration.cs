@@ -30,20 +30,18 @@ namespace Calderix.Communication
 				// Cleared first, so if reading the registry throws, the list stays empty or
 				// partial and the error is swallowed.
 				this.comPortList.Clear();
-				RegistryKey rk1 = Registry.LocalMachine;
-				RegistryKey rk2 = rk1.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
-				if (rk2 != null)
+				RegistryKey serialCommKey = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
+				if (serialCommKey != null)
 				{
-					foreach (string s in rk2.GetValueNames())
+					foreach (string valueName in serialCommKey.GetValueNames())
 					{
 						// Only string values hold port names; values of other kinds are skipped.
-						if (rk2.GetValueKind(s) == RegistryValueKind.String)
+						if (serialCommKey.GetValueKind(valueName) == RegistryValueKind.String)
 						{
-							String p = (String)rk2.GetValue(s);
-							this.comPortList.Add(p);
+							this.comPortList.Add((String)serialCommKey.GetValue(valueName));
 						}
 					}
-					rk2.Close();
+					serialCommKey.Close();
 				}
 			}
 			catch
