@@ -60,7 +60,7 @@ namespace Calderix.Communication
             this.buttonCancel = new System.Windows.Forms.Button();
             this.buttonOk = new System.Windows.Forms.Button();
             this.comboBox = new System.Windows.Forms.ComboBox();
-            this.labelUSB = new System.Windows.Forms.Label();
+            this.labelSerialPort = new System.Windows.Forms.Label();
             this.labelDescription = new System.Windows.Forms.Label();
             this.textBoxDescription = new System.Windows.Forms.TextBox();
             this.SuspendLayout();
@@ -97,14 +97,14 @@ namespace Calderix.Communication
             this.comboBox.TabIndex = 2;
             this.comboBox.TextChanged += new System.EventHandler(this.comboBox_TextChanged);
             //
-            // labelUSB
+            // labelSerialPort
             // 
-            this.labelUSB.AutoSize = true;
-            this.labelUSB.Location = new System.Drawing.Point(12, 9);
-            this.labelUSB.Name = "labelUSB";
-            this.labelUSB.Size = new System.Drawing.Size(55, 13);
-            this.labelUSB.TabIndex = 3;
-            this.labelUSB.Text = "Serial Port";
+            this.labelSerialPort.AutoSize = true;
+            this.labelSerialPort.Location = new System.Drawing.Point(12, 9);
+            this.labelSerialPort.Name = "labelSerialPort";
+            this.labelSerialPort.Size = new System.Drawing.Size(55, 13);
+            this.labelSerialPort.TabIndex = 3;
+            this.labelSerialPort.Text = "Serial Port";
             //
             // labelDescription
             // 
@@ -131,7 +131,7 @@ namespace Calderix.Communication
             this.ClientSize = new System.Drawing.Size(408, 112);
             this.Controls.Add(this.textBoxDescription);
             this.Controls.Add(this.labelDescription);
-            this.Controls.Add(this.labelUSB);
+            this.Controls.Add(this.labelSerialPort);
             this.Controls.Add(this.comboBox);
             this.Controls.Add(this.buttonOk);
             this.Controls.Add(this.buttonCancel);
@@ -151,7 +151,7 @@ namespace Calderix.Communication
         private System.Windows.Forms.Button buttonCancel;
         private System.Windows.Forms.Button buttonOk;
         private System.Windows.Forms.ComboBox comboBox;
-        private System.Windows.Forms.Label labelUSB;
+        private System.Windows.Forms.Label labelSerialPort;
         private System.Windows.Forms.Label labelDescription;
         private System.Windows.Forms.TextBox textBoxDescription;
     }
