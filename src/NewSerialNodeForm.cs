@@ -67,7 +67,7 @@ namespace Calderix.Communication
             // 
             // buttonCancel
             // 
-            this.buttonCancel.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
+            this.buttonCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             this.buttonCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
             this.buttonCancel.Location = new System.Drawing.Point(321, 77);
             this.buttonCancel.Name = "buttonCancel";
@@ -78,7 +78,7 @@ namespace Calderix.Communication
             // 
             // buttonOk
             // 
-            this.buttonOk.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
+            this.buttonOk.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             this.buttonOk.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.buttonOk.Enabled = false;
             this.buttonOk.Location = new System.Drawing.Point(240, 77);
